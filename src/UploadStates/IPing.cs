@@ -1,0 +1,12 @@
+using System.Net.NetworkInformation;
+
+namespace ZaltaTra.UploadStates
+{
+    /// <summary>
+    /// Lets a ping be sent to the address given as str and its IPStatus returned.
+    /// </summary>
+    public interface IPing
+    {
+        IPStatus Send(string str);
+    }
+}
