@@ -108,8 +108,8 @@ namespace ZaltaTra
                     {
                         e.Extract(TempPath, ExtractExistingFileAction.OverwriteSilently);
                         // Path.GetTempPath ends with a separator, so plain concatenation forms the
-                        // path.
-                        return TempPath + Path.GetFileName(e.FileName);
+                        // path, folders in the entry name included.
+                        return TempPath + e.FileName;
                     }
                 }
             }

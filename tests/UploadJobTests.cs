@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Force.Crc32;
+using Ionic.Zip;
 using Xunit;
 using ZaltaTra.UploadStates;
 
@@ -94,6 +95,58 @@ namespace ZaltaTra.Tests
             List<string> names;
             Assert.True(RunAll(states, out names));
             Assert.Equal(File.ReadAllBytes(bin), File.ReadAllBytes(Path.Combine(DeviceDir, "WebPages.bin")));
+        }
+
+        [Fact]
+        public void ZipJob_UploadsBothAndCleansUp()
+        {
+            string hexName = Guid.NewGuid() + ".hex", binName = Guid.NewGuid() + ".bin";
+            string hex = MakeHex(hexName, "ZT-Zip"), bin = MakeBin(binName, Mpfs(3));
+            List<UploadStateBase> states = Create("127.0.0.1", "admin", "secret", MakeZip(hexName, binName));
+            Assert.Equal(new[] { typeof(CheckCredentials), typeof(UploadTftp), typeof(WaitForReboot), typeof(WaitForPings), typeof(UploadWebPage), typeof(CleanUpTempFiles) },
+                states.Select(s => s.GetType()));
+            List<string> names;
+            Assert.True(RunAll(states, out names));
+            Assert.Equal(File.ReadAllBytes(hex), File.ReadAllBytes(Path.Combine(DeviceDir, "ZT-Zip")));
+            Assert.Equal(File.ReadAllBytes(bin), File.ReadAllBytes(Path.Combine(DeviceDir, "WebPages.bin")));
+            Assert.False(File.Exists(Path.GetTempPath() + hexName));
+            Assert.False(File.Exists(Path.GetTempPath() + binName));
+        }
+
+        [Fact]
+        public void ZipRules_OneFileGetsItsStepsAndCleanUp_EntriesOutsideTempAreSkipped()
+        {
+            string hexName = Guid.NewGuid() + ".hex", binName = Guid.NewGuid() + ".bin";
+            MakeHex(hexName, "ZT-Zip");
+            MakeBin(binName, Mpfs(1));
+
+            string folder = Guid.NewGuid().ToString("N");
+            List<UploadStateBase> states = Create("127.0.0.1", "admin", "secret", MakeZip(folder + "/" + hexName));
+            Assert.Equal(new[] { typeof(UploadTftp), typeof(WaitForReboot), typeof(WaitForPings), typeof(CleanUpTempFiles) }, states.Select(s => s.GetType()));
+            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), folder, hexName)));
+            Assert.Null(RunStep(states.Last()));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), folder, hexName)));
+            Directory.Delete(Path.GetTempPath() + folder);
+
+            states = Create("127.0.0.1", "admin", "secret", MakeZip(binName));
+            Assert.Equal(new[] { typeof(UploadWebPage), typeof(CleanUpTempFiles) }, states.Select(s => s.GetType()));
+            Assert.Null(RunStep(states.Last()));
+            Assert.False(File.Exists(Path.GetTempPath() + binName));
+
+            string outside = Guid.NewGuid() + ".hex";
+            File.Copy(Path.Combine(m_Folder, hexName), Path.Combine(m_Folder, outside));
+            states = Create("127.0.0.1", "admin", "secret", MakeZip("../" + outside, hexName));
+            Assert.Equal(typeof(UploadTftp), states[0].GetType());
+            Assert.False(File.Exists(Path.GetFullPath(Path.Combine(Path.GetTempPath(), "..", outside))));
+            Assert.False(File.Exists(Path.GetTempPath() + outside));
+            File.Delete(Path.GetTempPath() + hexName);
+        }
+
+        [Fact]
+        public void CheckCredentials_WrongPasswordIsAnError()
+        {
+            string error = RunStep(new CheckCredentials("127.0.0.1", "admin", "wrong"));
+            Assert.StartsWith("Error checking credentials: ", error);
         }
 
         static List<UploadStateBase> Create(string IPAddress, string Username, string Password, string Filename)
@@ -187,6 +240,18 @@ namespace ZaltaTra.Tests
             crc = crc ?? Crc32Algorithm.Compute(image).ToString("X8");
             byte[] trailer = Encoding.ASCII.GetBytes("<CRC32= \r\n0x" + crc + ">\r\n" + new string(' ', 10));
             return Write(name, image.Concat(trailer).ToArray());
+        }
+
+        string MakeZip(params string[] entries)
+        {
+            string path = Path.Combine(m_Folder, Guid.NewGuid() + ".zip");
+            using (ZipFile zip = new ZipFile())
+            {
+                foreach (string entry in entries)
+                    zip.AddEntry(entry, File.ReadAllBytes(Path.Combine(m_Folder, Path.GetFileName(entry))));
+                zip.Save(path);
+            }
+            return path;
         }
     }
 }
