@@ -2,10 +2,15 @@
 # Plain stand-in for the embedded unit (a device, not rebuilt here): a TFTP server on
 # 127.0.0.1:69 (Debian's tftpd-hpa) and an FTP server on 127.0.0.1:21 (Debian's python3-pyftpdlib,
 # user admin, password secret), both storing into one folder. Runs CMD with DEVICE_DIR set to that
-# folder (a new temp folder unless DEVICE_DIR is given), then stops both and exits with CMD's code.
+# folder (a temp folder, removed afterwards, unless DEVICE_DIR is given), then stops both and exits
+# with CMD's code.
 # Usage: stubs/device.sh CMD...   (as root: ports 21 and 69)
 set -u
-export DEVICE_DIR=${DEVICE_DIR:-$(mktemp -d)}
+if [ -z "${DEVICE_DIR:-}" ]; then
+    DEVICE_DIR=$(mktemp -d)
+    trap 'rm -rf "$DEVICE_DIR"' EXIT
+fi
+export DEVICE_DIR
 chmod 777 "$DEVICE_DIR"
 in.tftpd --foreground --address 127.0.0.1:69 --create --secure --user tftp "$DEVICE_DIR" &
 tftp_pid=$!
