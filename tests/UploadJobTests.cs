@@ -52,9 +52,7 @@ namespace ZaltaTra.Tests
         public void HexJob_UploadsUnderProductNameThenWaitsForUnit()
         {
             string hex = MakeHex("fw.hex", "ZT-Test");
-            List<string> names;
-            Assert.True(RunAll(Create("127.0.0.1", "", "", hex), out names));
-            Assert.Equal(new[] { "Uploading application...", "Waiting for reboot...", "Waiting for pings..." }, names);
+            Assert.Equal(new[] { "Uploading application...", "Waiting for reboot...", "Waiting for pings..." }, RunAll(Create("127.0.0.1", "", "", hex)));
             Assert.Equal(File.ReadAllBytes(hex), File.ReadAllBytes(Path.Combine(DeviceDir, "ZT-Test")));
         }
 
@@ -92,8 +90,7 @@ namespace ZaltaTra.Tests
             string bin = MakeBin("web.bin", Mpfs(2));
             List<UploadStateBase> states = Create("127.0.0.1", "admin", "secret", bin);
             Assert.Equal(new[] { "Uploading web pages..." }, states.Select(s => s.Name));
-            List<string> names;
-            Assert.True(RunAll(states, out names));
+            RunAll(states);
             Assert.Equal(File.ReadAllBytes(bin), File.ReadAllBytes(Path.Combine(DeviceDir, "WebPages.bin")));
         }
 
@@ -105,8 +102,7 @@ namespace ZaltaTra.Tests
             List<UploadStateBase> states = Create("127.0.0.1", "admin", "secret", MakeZip(hexName, binName));
             Assert.Equal(new[] { typeof(CheckCredentials), typeof(UploadTftp), typeof(WaitForReboot), typeof(WaitForPings), typeof(UploadWebPage), typeof(CleanUpTempFiles) },
                 states.Select(s => s.GetType()));
-            List<string> names;
-            Assert.True(RunAll(states, out names));
+            RunAll(states);
             Assert.Equal(File.ReadAllBytes(hex), File.ReadAllBytes(Path.Combine(DeviceDir, "ZT-Zip")));
             Assert.Equal(File.ReadAllBytes(bin), File.ReadAllBytes(Path.Combine(DeviceDir, "WebPages.bin")));
             Assert.False(File.Exists(Path.GetTempPath() + hexName));
@@ -165,9 +161,9 @@ namespace ZaltaTra.Tests
         }
 
         /// <summary>
-        /// Runs the steps as the dialog does; true on Complete. Collects each step name shown.
+        /// Runs the steps as the dialog does, asserts Complete, and returns each step name shown.
         /// </summary>
-        static bool RunAll(List<UploadStateBase> states, out List<string> names)
+        static List<string> RunAll(List<UploadStateBase> states)
         {
             List<string> shown = new List<string>();
             ManualResetEvent done = new ManualResetEvent(false);
@@ -175,8 +171,8 @@ namespace ZaltaTra.Tests
             thread.Progress += (s, e) => { if (!shown.Contains(e.StateName)) shown.Add(e.StateName); };
             thread.Complete += (s, e) => done.Set();
             thread.Start();
-            names = shown;
-            return done.WaitOne(60000);
+            Assert.True(done.WaitOne(60000));
+            return shown;
         }
 
         /// <summary>
