@@ -67,7 +67,7 @@ namespace ZaltaTra
         /// <summary>
         /// Extracts the first usable .BIN and .HEX entries into the temp folder. Only these
         /// extracted copies get a clean-up step, because Create passes false for files the user
-        /// picked directly. If the zip holds neither file, this returns null and Error stays empty.
+        /// picked directly. If the zip holds neither file, this returns null with Error set.
         /// </summary>
         private static List<UploadStateBase> GetUploadStatesFromZipFile(string IPAddress, string Username, string Password, string Filename, ref String Error)
         {
@@ -91,6 +91,7 @@ namespace ZaltaTra
             {
                 return GetUploadStatesForBinFile(IPAddress, Username, Password, BinFile, true, ref Error);
             }
+            Error = "The ZIP must hold a HEX or BIN file.";
             return null;
         }
 
@@ -191,12 +192,11 @@ namespace ZaltaTra
                 return null;
             }
 
-            // The product name becomes the remote file name of the TFTP upload.
-            string packetProductName = FindProductName(HexFilename);
-
-
             try
             {
+                // The product name becomes the remote file name of the TFTP upload. A malformed
+                // record throws here and is reported as "Hex file Error!".
+                string packetProductName = FindProductName(HexFilename);
                 states.Add(new CheckCredentials(IPAddress, Username, Password));
                 // A host that cannot be resolved surfaces here as SocketException and is reported
                 // as "Unable to resolve host.".
@@ -222,10 +222,10 @@ namespace ZaltaTra
         private static List<UploadStateBase> GetUploadStatesForHexFile(string IPAddress, string Filename, bool AddCleanUpState, ref String Error)
         {
             List<UploadStateBase> states = new List<UploadStateBase>();
-            string packetProductName = FindProductName(Filename);
 
             try
             {
+                string packetProductName = FindProductName(Filename);
                 states.Add(new UploadTftp((new TftpClient(IPAddress)).Upload(packetProductName), Filename));
                 states.Add(new WaitForReboot());
                 states.Add(new WaitForPings(IPAddress, new GarrezoPing()));
@@ -254,41 +254,43 @@ namespace ZaltaTra
         {
             SearchState curState = SearchState.FindProductTag; //start by looking for the PRODUCT: tag
             string line;
-            StreamReader file = new StreamReader(Filename);
-            m_ProductName = "";
-            matchIndex = 0;
-            while ((line = file.ReadLine()) != null)
+            using (StreamReader file = new StreamReader(Filename))
             {
-                // In a record ":LLAAAATT…CC" the type sits at indexes 7 and 8.
-                if (line[7] == '0' && line[8] == '0') //i had to check for data record which is 00 
+                m_ProductName = "";
+                matchIndex = 0;
+                while ((line = file.ReadLine()) != null)
                 {
-                    // Data starts at index 9. The loop stops before the two checksum characters.
-                    for (int i = 9; i < line.Length - 2; i += 2)
+                    // In a record ":LLAAAATT…CC" the type sits at indexes 7 and 8.
+                    if (line[7] == '0' && line[8] == '0') //i had to check for data record which is 00 
                     {
-                        string chunk = line.Substring(i, 2); //get 2 chars out of the string
-                        byte number = Convert.ToByte(chunk, 16); //convert those chars to a hex number
-                        char letter = Convert.ToChar(number); //convert that number to its ascii value
-
-                        switch (curState)
+                        // Data starts at index 9. The loop stops before the two checksum characters.
+                        for (int i = 9; i < line.Length - 2; i += 2)
                         {
-                            case SearchState.FindProductTag:      //if we are looking for the tag and we found it change state
-                                if (FindProductTag(letter))
-                                    curState = SearchState.FindProductNull;
-                                break;
-                            case SearchState.FindProductNull:             //if we are taking in the chars and we find the terminating null
-                                if (FindProductNull(letter))    //close the file and return the product name
-                                {
-                                    if (m_ProductName == "")
-                                        m_ProductName = "Unknown";
-                                    file.Close();
-                                    return m_ProductName;
-                                }
-                                break;
+                            string chunk = line.Substring(i, 2); //get 2 chars out of the string
+                            byte number = Convert.ToByte(chunk, 16); //convert those chars to a hex number
+                            char letter = Convert.ToChar(number); //convert that number to its ascii value
+
+                            switch (curState)
+                            {
+                                case SearchState.FindProductTag:      //if we are looking for the tag and we found it change state
+                                    if (FindProductTag(letter))
+                                        curState = SearchState.FindProductNull;
+                                    break;
+                                case SearchState.FindProductNull:             //if we are taking in the chars and we find the terminating null
+                                    if (FindProductNull(letter))    //close the file and return the product name
+                                    {
+                                        if (m_ProductName == "")
+                                            m_ProductName = "Unknown";
+                                        file.Close();
+                                        return m_ProductName;
+                                    }
+                                    break;
+                            }
                         }
                     }
                 }
+                file.Close();
             }
-            file.Close();
             if (m_ProductName == "")
                 m_ProductName = "Unknown";
             return m_ProductName;
@@ -311,7 +313,8 @@ namespace ZaltaTra
         {
             if (cData != matchString[matchIndex])  //check the next char
             {
-                matchIndex = 0;
+                // Reset on a mismatch, but a 'P' may itself start the tag, as in "PPRODUCT:".
+                matchIndex = cData == matchString[0] ? 1 : 0;
                 return false;        //reset if no match
             }
 
@@ -413,6 +416,8 @@ namespace ZaltaTra
                                         Error = "Bin file did not match WebPages format.";
                                         return false;
                                 }
+                                // Not the trailer: go on scanning from the byte after this 0x3C.
+                                fs.Seek(bytesToCalcCrc + 1, SeekOrigin.Begin);
                             }
                         }
                         // No matching trailer was found, so the CRC of the whole file must appear

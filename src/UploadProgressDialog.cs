@@ -7,8 +7,7 @@ namespace ZaltaTra
     public partial class UploadProgressDialog : Form
     {
         /// <summary>
-        /// The upload starts inside the constructor, so events can arrive before the window handle
-        /// exists.
+        /// The upload starts once the dialog is shown, so its events always find the window handle.
         /// </summary>
         public UploadProgressDialog(List<UploadStateBase> list)
         {
@@ -17,7 +16,7 @@ namespace ZaltaTra
             m_Thread.Progress += m_Thread_Progress;
             m_Thread.Complete += m_Thread_Complete;
             m_Thread.Error += m_Thread_Error;
-            m_Thread.Start();
+            Shown += (sender, e) => m_Thread.Start();
         }
 
         /// <summary>

@@ -130,11 +130,12 @@ namespace ZaltaTra
 
         /// <summary>
         /// Only the running state is asked to cancel; later states are never started if it does not
-        /// complete.
+        /// complete. Once the last state has completed there is nothing left to cancel.
         /// </summary>
         internal void Cancel()
         {
-            m_States[m_CurrentStateIndex].Cancel();
+            if (m_CurrentStateIndex < m_States.Count)
+                m_States[m_CurrentStateIndex].Cancel();
         }
     }
 }

@@ -46,6 +46,11 @@ namespace ZaltaTra.Tests
             Assert.Equal("Bin file did not match WebPages format.", Refusal("127.0.0.1", "admin", "secret", MakeBin("empty.bin", Mpfs(0))));
             Assert.Equal("Bin file did not match WebPages format.", Refusal("127.0.0.1", "admin", "secret", MakeBin("crc.bin", Mpfs(1), "0BADC0DE")));
             Assert.Equal("Unable to resolve host.", Refusal("no.such.host.invalid", "", "", MakeHex("fw.hex", "ZT-Test")));
+            string blankName = Guid.NewGuid() + ".hex";
+            Assert.Equal("Hex file Error!", Refusal("127.0.0.1", "", "", Write(blankName, Encoding.ASCII.GetBytes(":00000001FF\r\n\r\n"))));
+            Assert.Equal("Hex file Error!", Refusal("127.0.0.1", "admin", "secret", MakeZip(blankName, "web.bin")));
+            File.Delete(Path.GetTempPath() + blankName);
+            File.Delete(Path.GetTempPath() + "web.bin");
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace ZaltaTra.UploadStates
             FtpState state = (FtpState)ar.AsyncState;
 
             Stream requestStream = null;
+            FileStream fs = null;
             try
             {
                 requestStream = state.Request.EndGetRequestStream(ar);
@@ -84,7 +85,7 @@ namespace ZaltaTra.UploadStates
 
                 FileInfo fileInfo = new FileInfo(state.FileName);
                 long length = fileInfo.Length;
-                FileStream fs = File.OpenRead(state.FileName);
+                fs = File.OpenRead(state.FileName);
 
                 do
                 {
@@ -109,7 +110,9 @@ namespace ZaltaTra.UploadStates
             catch (Exception e)
             {
                 // On failure the error is raised here and OperationException is set, so
-                // BackgroundTask also raises OnError.
+                // BackgroundTask also raises OnError. The local file is closed here too.
+                if (fs != null)
+                    fs.Close();
                 state.UploadState.OnError(e.Message);
                 state.OperationException = e;
                 state.OperationComplete.Set();

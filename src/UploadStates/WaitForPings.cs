@@ -24,6 +24,10 @@ namespace ZaltaTra.UploadStates
             {
                 return IPStatus.Unknown;
             }
+            finally
+            {
+                ping.Dispose();
+            }
         }
     }
 
