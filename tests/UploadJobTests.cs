@@ -35,7 +35,7 @@ namespace ZaltaTra.Tests
         [Fact]
         public void Create_RefusesWhatCannotBeUploaded()
         {
-            string bin = MakeBin("web.bin", Mpfs(1));
+            string bin = MakeBin(Guid.NewGuid() + ".bin", Mpfs(1));
             Assert.Equal("File not found.", Refusal("127.0.0.1", "", "", Path.Combine(m_Folder, "nothing.hex")));
             Assert.Equal("The file must be a HEX, BIN or ZIP..TXT", Refusal("127.0.0.1", "", "", Write("notes.txt", new byte[1])));
             Assert.Equal("Username and password must be filled in.", Refusal("127.0.0.1", "", "secret", bin));
@@ -48,9 +48,9 @@ namespace ZaltaTra.Tests
             Assert.Equal("Unable to resolve host.", Refusal("no.such.host.invalid", "", "", MakeHex("fw.hex", "ZT-Test")));
             string blankName = Guid.NewGuid() + ".hex";
             Assert.Equal("Hex file Error!", Refusal("127.0.0.1", "", "", Write(blankName, Encoding.ASCII.GetBytes(":00000001FF\r\n\r\n"))));
-            Assert.Equal("Hex file Error!", Refusal("127.0.0.1", "admin", "secret", MakeZip(blankName, "web.bin")));
+            Assert.Equal("Hex file Error!", Refusal("127.0.0.1", "admin", "secret", MakeZip(blankName, Path.GetFileName(bin))));
             File.Delete(Path.GetTempPath() + blankName);
-            File.Delete(Path.GetTempPath() + "web.bin");
+            File.Delete(Path.GetTempPath() + Path.GetFileName(bin));
         }
 
         [Fact]
