@@ -42,7 +42,7 @@ namespace ZaltaTra
         /// Once cancellation is pending, each progress report raises Error "Cancelled" instead of
         /// Progress.
         /// </summary>
-        protected void OnProgress(float e)
+        protected void OnProgress(float progress)
         {
             if (m_Worker.CancellationPending)
             {
@@ -52,7 +52,7 @@ namespace ZaltaTra
             }
             if (Progress != null)
             {
-                Progress(this, new PrimitiveEventArgs<float>(e));
+                Progress(this, new PrimitiveEventArgs<float>(progress));
             }
         }
 
@@ -72,11 +72,11 @@ namespace ZaltaTra
             }
         }
 
-        protected void OnError(string e)
+        protected void OnError(string message)
         {
             if (Error != null)
             {
-                Error(this, new PrimitiveEventArgs<string>(e));
+                Error(this, new PrimitiveEventArgs<string>(message));
             }
         }
     }

@@ -87,11 +87,11 @@ namespace ZaltaTra
 
             public string StateName { get; set; }
 
-            public ProgressEventArgs(string s, float a, float b)
+            public ProgressEventArgs(string stateName, float stateProgress, float overallProgress)
             {
-                StateProgress = a;
-                OverallProgress = b;
-                StateName = s;
+                StateProgress = stateProgress;
+                OverallProgress = overallProgress;
+                StateName = stateName;
             }
         }
 
@@ -117,15 +117,15 @@ namespace ZaltaTra
         /// Each state counts as an equal share of the whole. With 3 states, state index 1 at 0.5
         /// gives 1/3 + 0.5/3 = 0.5 overall.
         /// </summary>
-        protected void OnProgress(float a)
+        protected void OnProgress(float stateProgress)
         {
-            float b = (float)m_CurrentStateIndex / m_States.Count;
-            b += (a / m_States.Count);
+            float overallProgress = (float)m_CurrentStateIndex / m_States.Count;
+            overallProgress += (stateProgress / m_States.Count);
 
-            string s = m_States[m_CurrentStateIndex].Name;
+            string stateName = m_States[m_CurrentStateIndex].Name;
 
             if (Progress != null)
-                Progress(this, new ProgressEventArgs(s, a, b));
+                Progress(this, new ProgressEventArgs(stateName, stateProgress, overallProgress));
         }
 
         /// <summary>

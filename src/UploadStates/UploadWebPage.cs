@@ -152,12 +152,12 @@ namespace ZaltaTra.UploadStates
         /// </summary>
         public class FtpState
         {
-            private ManualResetEvent wait = new ManualResetEvent(false);
+            private ManualResetEvent operationComplete = new ManualResetEvent(false);
             private FtpWebRequest request;
             private string fileName;
             private Exception operationException = null;
-            private string status;
-            private UploadStates.UploadWebPage obj;
+            private string statusDescription;
+            private UploadStates.UploadWebPage uploadState;
 
             public FtpState()
             {
@@ -166,7 +166,7 @@ namespace ZaltaTra.UploadStates
 
             public ManualResetEvent OperationComplete
             {
-                get { return wait; }
+                get { return operationComplete; }
             }
 
             public FtpWebRequest Request
@@ -186,13 +186,13 @@ namespace ZaltaTra.UploadStates
             }
             public string StatusDescription
             {
-                get { return status; }
-                set { status = value; }
+                get { return statusDescription; }
+                set { statusDescription = value; }
             }
             public UploadWebPage UploadState
             {
-                get { return obj; }
-                set { obj = value; }
+                get { return uploadState; }
+                set { uploadState = value; }
             }
         }
     }

@@ -11,13 +11,13 @@ namespace ZaltaTra.UploadStates
     /// </summary>
     public class GarrezoPing : IPing
     {
-        public IPStatus Send(string str)
+        public IPStatus Send(string hostNameOrAddress)
         {
             Ping ping = new Ping();
             // Sending can throw, e.g. when the host cannot be resolved
             try
             {
-                PingReply reply = ping.Send(str);
+                PingReply reply = ping.Send(hostNameOrAddress);
                 return reply.Status;
             }
             catch (Exception)
