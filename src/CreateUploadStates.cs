@@ -73,11 +73,8 @@ namespace ZaltaTra
         {
             Console.WriteLine("zip file");
             string tempPath = Path.GetTempPath();
-            string HexFile = "";
-            string BinFile = "";
-
-            BinFile = FindFileInZip(Filename, tempPath, ".BIN");
-            HexFile = FindFileInZip(Filename, tempPath, ".HEX");
+            string BinFile = FindFileInZip(Filename, tempPath, ".BIN");
+            string HexFile = FindFileInZip(Filename, tempPath, ".HEX");
 
             if (!String.IsNullOrEmpty(BinFile) && !String.IsNullOrEmpty(HexFile))
             {
@@ -200,13 +197,13 @@ namespace ZaltaTra
                 states.Add(new CheckCredentials(IPAddress, Username, Password));
                 // A host that cannot be resolved surfaces here as SocketException and is reported
                 // as "Unable to resolve host.".
-                states.Add(new UploadTftp((new TftpClient(IPAddress)).Upload(packetProductName), HexFilename));
+                states.Add(new UploadTftp(new TftpClient(IPAddress).Upload(packetProductName), HexFilename));
                 states.Add(new WaitForReboot());
                 states.Add(new WaitForPings(IPAddress, new GarrezoPing()));
                 states.Add(new UploadWebPage(IPAddress, Username, Password, BinFilename));
                 states.Add(new CleanUpTempFiles(HexFilename, BinFilename));
             }
-            catch (System.Net.Sockets.SocketException)
+            catch (SocketException)
             {
                 Error = "Unable to resolve host.";
                 return null;
@@ -226,14 +223,14 @@ namespace ZaltaTra
             try
             {
                 string packetProductName = FindProductName(Filename);
-                states.Add(new UploadTftp((new TftpClient(IPAddress)).Upload(packetProductName), Filename));
+                states.Add(new UploadTftp(new TftpClient(IPAddress).Upload(packetProductName), Filename));
                 states.Add(new WaitForReboot());
                 states.Add(new WaitForPings(IPAddress, new GarrezoPing()));
 
                 if(AddCleanUpState)
                     states.Add(new CleanUpTempFiles(Filename, null));
             }
-            catch (System.Net.Sockets.SocketException)
+            catch (SocketException)
             {
                 Error = "Unable to resolve host.";
                 return null;
@@ -379,9 +376,8 @@ namespace ZaltaTra
                             return false; // did not match mpfs file start sequence
                         }
 
-                        UInt16 numFiles = 0;
                         // ReadUInt16 is little-endian, so bytes 02 00 give 2.
-                        numFiles = br.ReadUInt16();
+                        UInt16 numFiles = br.ReadUInt16();
                         if (numFiles == 0)
                         {
                             Error = "Bin file did not match WebPages format.";
@@ -422,7 +418,6 @@ namespace ZaltaTra
                         }
                         // No matching trailer was found, so the CRC of the whole file must appear
                         // in KnownCrcTable.
-                        bytesToCalcCrc = fs.Length;
                         fs.Seek(0, SeekOrigin.Begin);
                         hash = GetFileCRC32(fs);
                         foreach (string crc in KnownCrcTable)
@@ -432,12 +427,12 @@ namespace ZaltaTra
                         }
                         // Last resort: the user may send an unverified file.
                         DialogResult answer = MessageBox.Show("Continue upload anyway?", "Could not validate .bin file", MessageBoxButtons.YesNo);
-                        return answer == DialogResult.Yes ? true : false;
+                        return answer == DialogResult.Yes;
 
                     }
                 }
             }
-            catch (System.Net.Sockets.SocketException)
+            catch (SocketException)
             {
                 Error = "Unable to resolve host.";
                 return false;

@@ -38,7 +38,7 @@ namespace ZaltaTra
         {
             if (pbrCurrentState.InvokeRequired)
             {
-                BeginInvoke(new EventHandler<UploadThread.ProgressEventArgs>(m_Thread_Complete), sender, e);
+                BeginInvoke(new EventHandler(m_Thread_Complete), sender, e);
             }
             else
             {

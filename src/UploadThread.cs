@@ -120,12 +120,10 @@ namespace ZaltaTra
         protected void OnProgress(float stateProgress)
         {
             float overallProgress = (float)m_CurrentStateIndex / m_States.Count;
-            overallProgress += (stateProgress / m_States.Count);
-
-            string stateName = m_States[m_CurrentStateIndex].Name;
+            overallProgress += stateProgress / m_States.Count;
 
             if (Progress != null)
-                Progress(this, new ProgressEventArgs(stateName, stateProgress, overallProgress));
+                Progress(this, new ProgressEventArgs(m_States[m_CurrentStateIndex].Name, stateProgress, overallProgress));
         }
 
         /// <summary>

@@ -31,8 +31,7 @@ namespace ZaltaTra.UploadStates
             m_Transfer.RetryCount = 10;
 
             Stream stream = File.OpenRead(m_Filename);
-            FileInfo fileinfo = new FileInfo(m_Filename);
-            m_TotalSize = fileinfo.Length;
+            m_TotalSize = new FileInfo(m_Filename).Length;
 
             OnProgress(0.0f);
             m_Transfer.Start(stream);
@@ -54,8 +53,7 @@ namespace ZaltaTra.UploadStates
         void transfer_OnProgress(ITftpTransfer transfer, TftpTransferProgress progress)
         {
             // Fraction of the file sent, e.g. 51,200 of 204,800 bytes gives 0.25.
-            float precentage = (float)progress.TransferredBytes / m_TotalSize;
-            OnProgress(precentage);
+            OnProgress((float)progress.TransferredBytes / m_TotalSize);
         }
 
         void transfer_OnFinished(ITftpTransfer transfer)

@@ -23,8 +23,6 @@ namespace ZaltaTra.UploadStates
 
         protected override void BackgroundTask(object sender, DoWorkEventArgs e)
         {
-            string file = m_Filename;
-
             FtpState state = new FtpState();
             // The file is always stored on the unit under the name WebPages.bin, whatever the
             // local file is called.
@@ -37,16 +35,14 @@ namespace ZaltaTra.UploadStates
             req.ConnectionGroupName = "group";
 
             state.Request = req;
-            state.FileName = file;
+            state.FileName = m_Filename;
             state.UploadState = this;
-            // The worker thread blocks on this event until one of the async callbacks sets it, on
-            // success or failure.
-            ManualResetEvent wait = state.OperationComplete;
-
+            // The worker thread blocks on OperationComplete until one of the async callbacks sets
+            // it, on success or failure.
             try
             {
                 req.BeginGetRequestStream(new AsyncCallback(EndGetStreamCallback), state);
-                wait.WaitOne();
+                state.OperationComplete.WaitOne();
                 // A failure seen in a callback is carried back through OperationException so the
                 // worker thread decides between Error and Complete.
                 if (state.OperationException != null)
@@ -83,8 +79,7 @@ namespace ZaltaTra.UploadStates
                 int contentLen;
                 int bytesSent = 0;
 
-                FileInfo fileInfo = new FileInfo(state.FileName);
-                long length = fileInfo.Length;
+                long length = new FileInfo(state.FileName).Length;
                 fs = File.OpenRead(state.FileName);
 
                 do
@@ -95,7 +90,7 @@ namespace ZaltaTra.UploadStates
                     requestStream.Write(buff, 0, contentLen);
                     // Progress is taken before adding this chunk, so it lags one buffer behind; a
                     // zero-length file would divide by zero here.
-                    state.UploadState.OnProgress((float)bytesSent / (float)length);
+                    state.UploadState.OnProgress((float)bytesSent / length);
                     bytesSent += contentLen;
                 }
                 while (contentLen != 0);
@@ -157,7 +152,7 @@ namespace ZaltaTra.UploadStates
             private string fileName;
             private Exception operationException = null;
             private string statusDescription;
-            private UploadStates.UploadWebPage uploadState;
+            private UploadWebPage uploadState;
 
             public FtpState()
             {

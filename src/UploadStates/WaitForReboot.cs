@@ -14,7 +14,7 @@ namespace ZaltaTra.UploadStates
             for (int i = 0; i < TimeForRebootSeconds; i++)
             {
                 Thread.Sleep(1000);
-                OnProgress((float)i / (TimeForRebootSeconds));
+                OnProgress((float)i / TimeForRebootSeconds);
 
                 // On cancel the task returns without raising Complete or Error, so the sequence
                 // simply stops.
