@@ -278,7 +278,6 @@ namespace ZaltaTra
                                     {
                                         if (m_ProductName == "")
                                             m_ProductName = "Unknown";
-                                        file.Close();
                                         return m_ProductName;
                                     }
                                     break;
@@ -286,7 +285,6 @@ namespace ZaltaTra
                         }
                     }
                 }
-                file.Close();
             }
             if (m_ProductName == "")
                 m_ProductName = "Unknown";
